@@ -168,10 +168,11 @@ namespace JaldeVik.ViewModels
         private void OnMediaOpened(object sender, EventArgs e)
         {
             // NaturalDuration has no TimeSpan for some sources, so the total time stays "00:00".
-            // The "mm:ss" format drops hours, so 1:05:00 shows "05:00".
+            // One hour or more shows hh:mm:ss, as the view writes it.
             if (_mediaElement?.NaturalDuration.HasTimeSpan == true)
             {
-                TotalTimeText = _mediaElement.NaturalDuration.TimeSpan.ToString(@"mm\:ss");
+                var duration = _mediaElement.NaturalDuration.TimeSpan;
+                TotalTimeText = duration.ToString(duration.TotalHours >= 1 ? @"hh\:mm\:ss" : @"mm\:ss");
             }
         }
 

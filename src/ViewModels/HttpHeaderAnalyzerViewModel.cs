@@ -162,7 +162,7 @@ namespace JaldeVik.ViewModels
 
             try
             {
-                var requestUrl = PrepareUrl(Url);
+                var requestUrl = Helpers.WebPage.PrepareUrl(Url);
                 if (string.IsNullOrEmpty(requestUrl))
                 {
                     throw new Exception("Invalid URL format.");
@@ -189,24 +189,6 @@ namespace JaldeVik.ViewModels
             }
         }
 
-        private string PrepareUrl(string url)
-        {
-            if (string.IsNullOrEmpty(url))
-                return string.Empty;
-
-            if (!url.StartsWith("http://", StringComparison.OrdinalIgnoreCase) &&
-                !url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
-            {
-                url = "https://" + url;
-            }
-
-            if (Uri.TryCreate(url, UriKind.Absolute, out Uri? uri))
-            {
-                return uri.ToString();
-            }
-            return string.Empty;
-        }
-
         private async Task<HttpResponseMessage?> GetHttpResponseAsync(string url)
         {
             // A new client per request is disposed after the await. The returned response still
@@ -221,7 +203,7 @@ namespace JaldeVik.ViewModels
 
         private void ExtractHeaders(HttpResponseMessage response)
         {
-            StatusCode = $"{(int)response.StatusCode} {(int)response.StatusCode}";
+            StatusCode = $"{(int)response.StatusCode} {response.StatusCode}";
             StatusDescription = response.ReasonPhrase ?? string.Empty;
 
             Headers.Clear();
@@ -258,10 +240,8 @@ namespace JaldeVik.ViewModels
             Connection = GetHeaderValue(response.Headers, "Connection");
             CacheControl = GetHeaderValue(response.Headers, "Cache-Control");
             Pragma = GetHeaderValue(response.Headers, "Pragma");
-            Expires = GetHeaderValue(response.Headers, "Expires");
-            // Last-Modified and Expires are content headers, so looking them up in response
-            // headers gives "Not specified".
-            LastModified = GetHeaderValue(response.Headers, "Last-Modified");
+            Expires = GetHeaderValue(response.Content.Headers, "Expires");
+            LastModified = GetHeaderValue(response.Content.Headers, "Last-Modified");
             Etag = GetHeaderValue(response.Headers, "ETag");
         }
 

@@ -156,7 +156,7 @@ public class MainViewModel : ViewModelBase
     private void InitializeTools()
     {
         // Each Id must match a case in CreateViewModelForTool, or the tool falls back to
-        // NotImplementedToolViewModel. The last argument looks like the display order, 1 to 10.
+        // NotImplementedToolViewModel. The last argument is the display order, 1 to 12.
         Tools = new ObservableCollection<Tool>
         {
             new Tool("youtube", "YouTube Pro", "Download high-quality YouTube videos and audio", "M10,15L15,18L10,21V15M21,7V17C21,18.11 20.11,19 19,19H5C3.89,19 3,18.11 3,17V7C3,5.89 3.89,5 5,5H19C20.11,5 21,5.89 21,7M19,7H5V17H19V7Z", "YouTubeView", 1),
@@ -168,7 +168,9 @@ public class MainViewModel : ViewModelBase
             new Tool("analyzer", "Site Analyzer", "Deep analysis of HTML and web resources", "M5,19V5H19V19H5M5,3A2,2 0 0,0 3,5V19A2,2 0 0,0 5,21H19A2,2 0 0,0 21,19V5A2,2 0 0,0 19,3H5M7,11H9V17H7V11M11,7H13V17H11V7M15,13H17V17H15V13Z", "WebAnalyzerView", 7),
             new Tool("saver", "Offline Saver", "Save entire web pages for offline reading", "M17,3H5A2,2 0 0,0 3,5V19A2,2 0 0,0 5,21H19A2,2 0 0,0 21,19V7L17,3M19,19H5V5H16.17L19,7.83V19M12,8A4,4 0 1,0 16,12A4,4 0 0,0 12,8M12,15A3,3 0 1,1 15,12A3,3 0 0,1 12,15M7,7H15V9H7V7Z", "PageSaverView", 8),
             new Tool("extractor", "Link Scraper", "Extract all hyperlinks from any web page", "M15.5,14H14.71L14.43,13.73C15.41,12.59 16,11.11 16,9.5A6.5,6.5 0 1,0 9.5,16C11.11,16 12.59,15.41 13.73,14.43L14,14.71V15.5L19,20.5L20.5,19L15.5,14M9.5,14C7.01,14 5,11.99 5,9.5C5,7.01 7.01,5 9.5,5C11.99,5 14,7.01 14,9.5C14,11.99 11.99,14 9.5,14M7,9H12V10H7V9Z", "LinkExtractorView", 9),
-            new Tool("images", "Image Bulk", "Batch download images with high resolution", "M19,19H5V5H19M19,3H5A2,2 0 0,0 3,5V19A2,2 0 0,0 5,21H19A2,2 0 0,0 21,19V5A2,2 0 0,0 19,3M13.96,12.29L11.21,15.83L9.25,13.47L6.5,17H17.5L13.96,12.29Z", "ImageDownloaderView", 10)
+            new Tool("images", "Image Bulk", "Batch download images with high resolution", "M19,19H5V5H19M19,3H5A2,2 0 0,0 3,5V19A2,2 0 0,0 5,21H19A2,2 0 0,0 21,19V5A2,2 0 0,0 19,3M13.96,12.29L11.21,15.83L9.25,13.47L6.5,17H17.5L13.96,12.29Z", "ImageDownloaderView", 10),
+            new Tool("headers", "Header Analyzer", "Inspect the HTTP headers of any web address", "M3,3H21V5H3V3M3,7H15V9H3V7M3,11H21V13H3V11M3,15H15V17H3V15M3,19H21V21H3V19Z", "HttpHeaderAnalyzerView", 11),
+            new Tool("downloader", "Multi Downloader", "Download many files at once into one folder", "M5,20H19V18H5M19,9H15V3H9V9H5L12,16L19,9Z", "MultiDownloaderView", 12)
         };
     }
 
@@ -199,6 +201,8 @@ public class MainViewModel : ViewModelBase
             "saver" => new PageSaverViewModel(),
             "extractor" => new LinkExtractorViewModel(),
             "images" => new ImageDownloaderViewModel(),
+            "headers" => new HttpHeaderAnalyzerViewModel(),
+            "downloader" => new MultiDownloaderViewModel(),
             _ => new NotImplementedToolViewModel(tool)
         };
 

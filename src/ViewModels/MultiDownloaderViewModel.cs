@@ -197,24 +197,8 @@ namespace JaldeVik.ViewModels
                 item.Cts = new CancellationTokenSource();
 
                 var fileName = Path.GetFileName(item.Url);
-                var fullPath = Path.Combine(item.DownloadFolder, fileName);
-
                 // Ensure unique filename if file exists
-                if (File.Exists(fullPath))
-                {
-                    var name = Path.GetFileNameWithoutExtension(fileName);
-                    var ext = Path.GetExtension(fileName);
-                    int counter = 1;
-                    // Probes name_1, name_2 and so on until a free path is found. For example,
-                    // with a.zip taken and a_1.zip taken, it picks a_2.zip. The check and the
-                    // later create are separate steps, so two items with the same name can race
-                    // for the same path.
-                    while (File.Exists(fullPath))
-                    {
-                        fullPath = Path.Combine(item.DownloadFolder, $"{name}_{counter}{ext}");
-                        counter++;
-                    }
-                }
+                var fullPath = Helpers.WebPage.UniquePath(item.DownloadFolder, fileName);
 
                 // ResponseHeadersRead returns as soon as the headers arrive, so the body is
                 // streamed in 8 KB chunks instead of being buffered in memory.
@@ -333,7 +317,7 @@ namespace JaldeVik.ViewModels
             }
         }
 
-        private string FormatBytes(long bytes)
+        public static string FormatBytes(long bytes)
         {
             string[] sizes = { "B", "KB", "MB", "GB", "TB" };
             int order = 0;

@@ -6,6 +6,7 @@ namespace JaldeVik.Views
     {
         public HttpHeaderAnalyzerView()
         {
+            InitializeComponent();
         }
     }
 }

@@ -1,0 +1,29 @@
+using System.Windows.Input;
+
+namespace JaldeVik.ViewModels;
+
+/// <summary>
+/// ICommand over delegates. CanExecute is re-queried by WPF's CommandManager, so no code raises
+/// CanExecuteChanged itself.
+/// </summary>
+public class RelayCommand : ICommand
+{
+    private readonly Action<object> _execute;
+    private readonly Predicate<object>? _canExecute;
+
+    public RelayCommand(Action<object> execute, Predicate<object>? canExecute = null)
+    {
+        _execute = execute;
+        _canExecute = canExecute;
+    }
+
+    public event EventHandler? CanExecuteChanged
+    {
+        add => CommandManager.RequerySuggested += value;
+        remove => CommandManager.RequerySuggested -= value;
+    }
+
+    public bool CanExecute(object? parameter) => _canExecute == null || _canExecute(parameter!);
+
+    public void Execute(object? parameter) => _execute(parameter!);
+}
