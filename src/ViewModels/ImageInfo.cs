@@ -14,7 +14,7 @@ namespace JaldeVik.ViewModels
         /// <summary>
         /// Null until assigned, so bindings should allow a missing thumbnail.
         /// </summary>
-        private BitmapImage _thumbnail = null!;
+        private BitmapImage _thumbnail;
 
         public string Url
         {
