@@ -1,4 +1,3 @@
-using System.IO;
 using System.Net.Http;
 using HtmlAgilityPack;
 
@@ -67,36 +66,6 @@ namespace JaldeVik.Helpers
         {
             if (string.IsNullOrWhiteSpace(value)) return null;
             return Uri.TryCreate(page, HtmlEntity.DeEntitize(value.Trim()), out var uri) ? uri : null;
-        }
-
-        /// <summary>
-        /// A tool's folder under the user's Downloads folder, created when missing.
-        /// </summary>
-        public static string DownloadsFolder(string name)
-        {
-            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", name);
-            Directory.CreateDirectory(folder);
-            return folder;
-        }
-
-        /// <summary>
-        /// The file name in the folder, or, when it is taken, the first free name_1, name_2 and so
-        /// on. For example, with a.zip taken and a_1.zip taken, it picks a_2.zip. The check and the
-        /// later create are separate steps, so two files with the same name can race for the same
-        /// path.
-        /// </summary>
-        public static string UniquePath(string folder, string fileName)
-        {
-            var fullPath = Path.Combine(folder, fileName);
-            var name = Path.GetFileNameWithoutExtension(fileName);
-            var ext = Path.GetExtension(fileName);
-            int counter = 1;
-            while (File.Exists(fullPath))
-            {
-                fullPath = Path.Combine(folder, $"{name}_{counter}{ext}");
-                counter++;
-            }
-            return fullPath;
         }
     }
 }

@@ -61,7 +61,7 @@ namespace JaldeVik.ViewModels
         private RelayCommand? _openFolderCommand;
         public RelayCommand OpenFolderCommand => _openFolderCommand ??= new RelayCommand(OpenFolder);
 
-        private string ImageFolder => Path.Combine(WebPage.DownloadsFolder("NortaLia Images"), _scannedPage?.Host ?? string.Empty);
+        private string ImageFolder => Path.Combine(DownloadFolders.Get("NortaLia Images"), _scannedPage?.Host ?? string.Empty);
 
         private async Task ScanAsync()
         {
@@ -122,7 +122,7 @@ namespace JaldeVik.ViewModels
                     var uri = new Uri(image.Url);
                     var bytes = await WebPage.Client.GetByteArrayAsync(uri);
                     var name = Path.GetFileName(uri.LocalPath);
-                    var filePath = WebPage.UniquePath(folder, string.IsNullOrEmpty(name) ? "image" : name);
+                    var filePath = DownloadFolders.UniquePath(folder, string.IsNullOrEmpty(name) ? "image" : name);
                     await File.WriteAllBytesAsync(filePath, bytes);
                     image.LocalFilePath = filePath;
                     downloaded++;

@@ -198,7 +198,7 @@ namespace JaldeVik.ViewModels
 
                 var fileName = Path.GetFileName(item.Url);
                 // Ensure unique filename if file exists
-                var fullPath = Helpers.WebPage.UniquePath(item.DownloadFolder, fileName);
+                var fullPath = Helpers.DownloadFolders.UniquePath(item.DownloadFolder, fileName);
 
                 // ResponseHeadersRead returns as soon as the headers arrive, so the body is
                 // streamed in 8 KB chunks instead of being buffered in memory.

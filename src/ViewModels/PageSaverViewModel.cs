@@ -63,12 +63,12 @@ namespace JaldeVik.ViewModels
             {
                 var page = await WebPage.LoadAsync(Url);
                 var root = page.Document.DocumentNode;
-                var title = root.SelectSingleNode("//title")?.InnerText.Trim();
+                var title = HtmlEntity.DeEntitize(root.SelectSingleNode("//title")?.InnerText ?? string.Empty).Trim();
                 var safeTitle = string.IsNullOrEmpty(title)
                     ? page.Address.Host
                     : string.Join("_", title.Split(Path.GetInvalidFileNameChars()));
 
-                var folder = WebPage.DownloadsFolder("NortaLia Pages");
+                var folder = DownloadFolders.Get("NortaLia Pages");
                 var filesFolder = Path.Combine(folder, safeTitle + "_files");
                 Directory.CreateDirectory(filesFolder);
 
@@ -91,7 +91,7 @@ namespace JaldeVik.ViewModels
                     {
                         var bytes = await WebPage.Client.GetByteArrayAsync(uri);
                         var name = Path.GetFileName(uri.LocalPath);
-                        var filePath = WebPage.UniquePath(filesFolder, string.IsNullOrEmpty(name) ? "resource" : name);
+                        var filePath = DownloadFolders.UniquePath(filesFolder, string.IsNullOrEmpty(name) ? "resource" : name);
                         await File.WriteAllBytesAsync(filePath, bytes);
                         attribute.Value = safeTitle + "_files/" + Path.GetFileName(filePath);
                         saved++;

@@ -79,9 +79,16 @@ namespace JaldeVik.ViewModels
         {
             if (p is FileInfo file)
             {
-                file.Delete();
-                Files.Remove(file);
-                UpdateStatus();
+                try
+                {
+                    file.Delete();
+                    Files.Remove(file);
+                    UpdateStatus();
+                }
+                catch (Exception ex)
+                {
+                    StatusMessage = $"Error: {ex.Message}";
+                }
             }
         }
     }

@@ -75,7 +75,7 @@ namespace JaldeVik.ViewModels
                     DownloadProgress = 0;
                 }
 
-                var folder = WebPage.DownloadsFolder("NortaLia Social");
+                var folder = DownloadFolders.Get("NortaLia Social");
                 string writtenFile = string.Empty;
                 StatusMessage = "Downloading...";
                 // yt-dlp prints each progress step on its own line and, once the file is in

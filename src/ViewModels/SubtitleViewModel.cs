@@ -127,7 +127,7 @@ namespace JaldeVik.ViewModels
         /// </summary>
         private async Task<string?> ExtractFromLinkAsync()
         {
-            var folder = WebPage.DownloadsFolder("NortaLia Subtitles");
+            var folder = DownloadFolders.Get("NortaLia Subtitles");
             string? written = null;
             var (exitCode, errors) = await ProcessRunner.RunAsync("yt-dlp",
                 new[] { "--skip-download", "--write-subs", "--write-auto-subs", "--no-playlist", "--encoding", "utf-8",
