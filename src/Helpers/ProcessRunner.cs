@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using System.Text;
 
 namespace JaldeVik.Helpers
@@ -36,6 +37,18 @@ namespace JaldeVik.Helpers
             }
             await process.WaitForExitAsync();
             return (process.ExitCode, await errors);
+        }
+
+        /// <summary>
+        /// Opens Explorer with the saved file selected; does nothing when the file is missing, so
+        /// Explorer is not asked to select it.
+        /// </summary>
+        public static void SelectInExplorer(string path)
+        {
+            if (!string.IsNullOrEmpty(path) && File.Exists(path))
+            {
+                Process.Start("explorer.exe", $"/select,\"{path}\"");
+            }
         }
 
         /// <summary>

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using HtmlAgilityPack;
 using JaldeVik.Helpers;
@@ -118,12 +117,6 @@ namespace JaldeVik.ViewModels
             }
         }
 
-        private void OpenFolder(object? p)
-        {
-            if (!string.IsNullOrEmpty(SavePath) && File.Exists(SavePath))
-            {
-                Process.Start("explorer.exe", $"/select,\"{SavePath}\"");
-            }
-        }
+        private void OpenFolder(object? p) => ProcessRunner.SelectInExplorer(SavePath);
     }
 }

@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.IO;
+using JaldeVik.Helpers;
 
 namespace JaldeVik.ViewModels
 {
@@ -69,10 +70,7 @@ namespace JaldeVik.ViewModels
 
         private void OpenFolder(object? p)
         {
-            if (p is FileInfo file && file.Exists)
-            {
-                Process.Start("explorer.exe", $"/select,\"{file.FullName}\"");
-            }
+            if (p is FileInfo file) ProcessRunner.SelectInExplorer(file.FullName);
         }
 
         private void DeleteFile(object? p)

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
@@ -113,13 +112,7 @@ namespace JaldeVik.ViewModels
             }
         }
 
-        private void OpenFolder(object? p)
-        {
-            if (!string.IsNullOrEmpty(SavePath) && File.Exists(SavePath))
-            {
-                Process.Start("explorer.exe", $"/select,\"{SavePath}\"");
-            }
-        }
+        private void OpenFolder(object? p) => ProcessRunner.SelectInExplorer(SavePath);
 
         private void PasteFromClipboard(object? p)
         {

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using JaldeVik.Helpers;
 
@@ -146,12 +145,6 @@ namespace JaldeVik.ViewModels
             return written;
         }
 
-        private void OpenFolder(object? p)
-        {
-            if (!string.IsNullOrEmpty(OutputFilePath) && File.Exists(OutputFilePath))
-            {
-                Process.Start("explorer.exe", $"/select,\"{OutputFilePath}\"");
-            }
-        }
+        private void OpenFolder(object? p) => ProcessRunner.SelectInExplorer(OutputFilePath);
     }
 }
