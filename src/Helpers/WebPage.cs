@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net.Http;
 using HtmlAgilityPack;
 
@@ -66,6 +67,32 @@ namespace JaldeVik.Helpers
         {
             if (string.IsNullOrWhiteSpace(value)) return null;
             return Uri.TryCreate(page, HtmlEntity.DeEntitize(value.Trim()), out var uri) ? uri : null;
+        }
+
+        /// <summary>
+        /// The page's decoded &lt;title&gt;, trimmed; empty when it has none.
+        /// </summary>
+        public static string Title(HtmlDocument document) =>
+            HtmlEntity.DeEntitize(document.DocumentNode.SelectSingleNode("//title")?.InnerText ?? string.Empty).Trim();
+
+        /// <summary>
+        /// The page's &lt;link rel="stylesheet"&gt; elements.
+        /// </summary>
+        public static IEnumerable<HtmlNode> Stylesheets(HtmlDocument document) =>
+            document.DocumentNode.Descendants("link")
+                .Where(n => n.GetAttributeValue("rel", string.Empty).Equals("stylesheet", StringComparison.OrdinalIgnoreCase));
+
+        /// <summary>
+        /// Downloads the address into the folder under its file name (fallbackName when the
+        /// address has none), taking the first free name; returns the file's path.
+        /// </summary>
+        public static async Task<string> DownloadAsync(Uri uri, string folder, string fallbackName)
+        {
+            var bytes = await Client.GetByteArrayAsync(uri);
+            var name = Path.GetFileName(uri.LocalPath);
+            var filePath = DownloadFolders.UniquePath(folder, string.IsNullOrEmpty(name) ? fallbackName : name);
+            await File.WriteAllBytesAsync(filePath, bytes);
+            return filePath;
         }
     }
 }

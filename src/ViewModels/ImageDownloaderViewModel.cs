@@ -119,12 +119,7 @@ namespace JaldeVik.ViewModels
                 StatusMessage = $"Downloading {done + 1} of {Images.Count}...";
                 try
                 {
-                    var uri = new Uri(image.Url);
-                    var bytes = await WebPage.Client.GetByteArrayAsync(uri);
-                    var name = Path.GetFileName(uri.LocalPath);
-                    var filePath = DownloadFolders.UniquePath(folder, string.IsNullOrEmpty(name) ? "image" : name);
-                    await File.WriteAllBytesAsync(filePath, bytes);
-                    image.LocalFilePath = filePath;
+                    image.LocalFilePath = await WebPage.DownloadAsync(new Uri(image.Url), folder, "image");
                     downloaded++;
                 }
                 catch (Exception)

@@ -62,7 +62,7 @@ namespace JaldeVik.ViewModels
             {
                 var page = await WebPage.LoadAsync(Url);
                 var root = page.Document.DocumentNode;
-                var title = HtmlEntity.DeEntitize(root.SelectSingleNode("//title")?.InnerText ?? string.Empty).Trim();
+                var title = WebPage.Title(page.Document);
                 var safeTitle = string.IsNullOrEmpty(title)
                     ? page.Address.Host
                     : string.Join("_", title.Split(Path.GetInvalidFileNameChars()));
@@ -75,9 +75,7 @@ namespace JaldeVik.ViewModels
                 // fails keeps its online address.
                 var references = root.Descendants("img").Select(n => n.Attributes["src"])
                     .Concat(root.Descendants("script").Select(n => n.Attributes["src"]))
-                    .Concat(root.Descendants("link")
-                        .Where(n => n.GetAttributeValue("rel", string.Empty).Equals("stylesheet", StringComparison.OrdinalIgnoreCase))
-                        .Select(n => n.Attributes["href"]))
+                    .Concat(WebPage.Stylesheets(page.Document).Select(n => n.Attributes["href"]))
                     .OfType<HtmlAttribute>().ToList();
 
                 int saved = 0, failed = 0;
@@ -88,10 +86,7 @@ namespace JaldeVik.ViewModels
                     StatusMessage = $"Saving {uri}...";
                     try
                     {
-                        var bytes = await WebPage.Client.GetByteArrayAsync(uri);
-                        var name = Path.GetFileName(uri.LocalPath);
-                        var filePath = DownloadFolders.UniquePath(filesFolder, string.IsNullOrEmpty(name) ? "resource" : name);
-                        await File.WriteAllBytesAsync(filePath, bytes);
+                        var filePath = await WebPage.DownloadAsync(uri, filesFolder, "resource");
                         attribute.Value = safeTitle + "_files/" + Path.GetFileName(filePath);
                         saved++;
                     }

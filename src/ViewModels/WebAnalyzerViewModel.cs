@@ -109,15 +109,13 @@ namespace JaldeVik.ViewModels
             {
                 var page = await WebPage.LoadAsync(Url);
                 var root = page.Document.DocumentNode;
-                PageTitle = HtmlEntity.DeEntitize(root.SelectSingleNode("//title")?.InnerText ?? string.Empty).Trim();
+                PageTitle = WebPage.Title(page.Document);
                 MetaDescription = HtmlEntity.DeEntitize(root.SelectSingleNode("//meta[@name='description']")?.GetAttributeValue("content", string.Empty) ?? string.Empty);
                 PageSize = MultiDownloaderViewModel.FormatBytes(Encoding.UTF8.GetByteCount(page.Html));
 
                 var images = root.Descendants("img").Select(n => n.GetAttributeValue("src", null)).ToList();
                 var scripts = root.Descendants("script").Select(n => n.GetAttributeValue("src", null)).Where(s => s != null).ToList();
-                var stylesheets = root.Descendants("link")
-                    .Where(n => n.GetAttributeValue("rel", string.Empty).Equals("stylesheet", StringComparison.OrdinalIgnoreCase))
-                    .Select(n => n.GetAttributeValue("href", null)).ToList();
+                var stylesheets = WebPage.Stylesheets(page.Document).Select(n => n.GetAttributeValue("href", null)).ToList();
                 LinkCount = root.Descendants("a").Count(n => n.Attributes.Contains("href"));
                 ImageCount = images.Count;
                 ScriptCount = scripts.Count;
