@@ -366,39 +366,13 @@ namespace JaldeVik.ViewModels
                     return;
                 }
 
-                // Video-to-video writes the source bytes unchanged under the new extension.
-                // Progress is the share of bytes copied.
+                // Video-to-video is encoded by the ffmpeg engine, which picks the codecs of the
+                // target's container.
                 if (isSourceVideo && isTargetVideo)
                 {
-                    await Task.Run(() =>
-                    {
-                        using (var reader = new FileStream(InputFilePath, FileMode.Open, FileAccess.Read, FileShare.Read))
-                        using (var writer = new FileStream(OutputFilePath, FileMode.Create, FileAccess.Write))
-                        {
-                            var buffer = new byte[81920];
-                            long total = reader.Length;
-                            long copied = 0;
-                            int read;
-                            while ((read = reader.Read(buffer, 0, buffer.Length)) > 0)
-                            {
-                                writer.Write(buffer, 0, read);
-                                copied += read;
-                                // Multiplying before dividing keeps whole percentages, e.g. 40 MB
-                                // copied of 160 MB gives 25. A zero-length source never enters the
-                                // loop, so total is never a zero divisor here.
-                                int progress = (int)((copied * 100) / total);
-                                // Progress is a bound property, so the worker thread posts it to
-                                // the UI thread and waits on each chunk.
-                                Application.Current.Dispatcher.Invoke(() =>
-                                {
-                                    ConversionProgress = progress;
-                                });
-                            }
-                        }
-                    });
+                    await ConvertWithEngineAsync();
 
-                    // Success is judged only by a non-empty output file, not by the content being
-                    // valid for the target format.
+                    // ffmpeg has reported success here; an empty output file still counts as failed.
                     if (File.Exists(OutputFilePath) && new FileInfo(OutputFilePath).Length > 0)
                     {
                         StatusMessage = $"Conversion complete! Saved as .{targetExt}";
@@ -412,13 +386,14 @@ namespace JaldeVik.ViewModels
                     return;
                 }
 
-                // If neither branch matches, such as an unknown source extension, the method ends
-                // without a status change apart from the earlier "Converting..." text.
                 if (isSourceAudio && isTargetAudio)
                 {
                     await ConvertToCompressedAudioAsync(targetExt);
                     return;
                 }
+
+                // No branch matches an unknown source extension.
+                StatusMessage = "This file type cannot be converted.";
             }
             catch (Exception ex)
             {
@@ -433,11 +408,12 @@ namespace JaldeVik.ViewModels
 
         /// <summary>
         /// Decodes InputFilePath with Media Foundation on a worker thread and writes
-        /// OutputFilePath. Progress jumps straight to 100 with no intermediate values.
+        /// OutputFilePath; OGG is encoded by the ffmpeg engine. Progress jumps straight to 100 with
+        /// no intermediate values.
         /// </summary>
         private async Task ConvertToCompressedAudioAsync(string targetExt)
         {
-            await Task.Run(() =>
+            await Task.Run(async () =>
             {
                 using (var reader = new MediaFoundationReader(InputFilePath))
                 {
@@ -453,16 +429,14 @@ namespace JaldeVik.ViewModels
                             }
                             break;
                         case "wav":
-                            using (var writer = new LameMP3FileWriter(OutputFilePath, format, 64))
+                            using (var writer = new WaveFileWriter(OutputFilePath, format))
                             {
                                 reader.CopyTo(writer);
                             }
                             break;
                         case "ogg":
-                            using (var writer = new LameMP3FileWriter(OutputFilePath, format, 48))
-                            {
-                                reader.CopyTo(writer);
-                            }
+                            // NAudio has no Vorbis encoder.
+                            await ConvertWithEngineAsync("-vn", "-c:a", "libvorbis", "-b:a", "48k");
                             break;
                         // Targets without a case arm are copied unchanged.
                         default:
@@ -488,6 +462,28 @@ namespace JaldeVik.ViewModels
             else
             {
                 StatusMessage = "Conversion failed.";
+            }
+        }
+
+        /// <summary>
+        /// Converts InputFilePath to OutputFilePath with the ffmpeg engine, set up on first use.
+        /// ffmpeg takes the codecs from the target's extension unless the arguments name them;
+        /// its error is thrown when it fails.
+        /// </summary>
+        private async Task ConvertWithEngineAsync(params string[] arguments)
+        {
+            if (!Helpers.EngineManager.IsEngineReady())
+            {
+                StatusMessage = "Setting up the conversion engine (one-time set up)...";
+                await Helpers.EngineManager.EnsureEngineAsync(p => ConversionProgress = (int)p);
+                StatusMessage = "Converting...";
+            }
+
+            var (exitCode, errors) = await Helpers.ProcessRunner.RunAsync(Helpers.EngineManager.FfmpegPath,
+                new[] { "-y", "-v", "error", "-i", InputFilePath }.Concat(arguments).Append(OutputFilePath), _ => { });
+            if (exitCode != 0)
+            {
+                throw new Exception(Helpers.ProcessRunner.LastError(errors));
             }
         }
 
