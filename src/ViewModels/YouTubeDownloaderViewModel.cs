@@ -168,6 +168,8 @@ namespace JaldeVik.ViewModels
             try
             {
                 var streamManifest = await _youtube.Videos.Streams.GetManifestAsync(VideoUrl);
+                // The file is named after the video at VideoUrl, not after an earlier analysis.
+                var video = await _youtube.Videos.GetAsync(VideoUrl);
 
                 // Create dedicated folder in User/Downloads
                 var userProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
@@ -202,10 +204,9 @@ namespace JaldeVik.ViewModels
 
                     StatusMessage = "Converting to True 320kbps MP3 (Pro Quality)...";
                     
-                    // VideoTitle comes from a prior analysis; without one the file name is just
-                    // the extension. Each invalid character becomes an underscore, so "a/b" yields
+                    // Each invalid character of the title becomes an underscore, so "a/b" yields
                     // "a_b.mp3".
-                    string safeTitle = string.Join("_", VideoTitle.Split(Path.GetInvalidFileNameChars()));
+                    string safeTitle = string.Join("_", video.Title.Split(Path.GetInvalidFileNameChars()));
                     string finalFile = Path.Combine(downloadsFolder, safeTitle + ".mp3");
 
                     ProcessStartInfo psi = new ProcessStartInfo
@@ -218,9 +219,9 @@ namespace JaldeVik.ViewModels
 
                     using (var proc = Process.Start(psi))
                     {
-                        // The converter's exit code is not checked, so success is reported even if
-                        // it produced no output.
                         await proc.WaitForExitAsync();
+                        // A failed conversion keeps the downloaded audio and reports the failure.
+                        if (proc.ExitCode != 0) throw new Exception($"The converter failed with exit code {proc.ExitCode}.");
                         
                         // Cleanup temp audio
                         if (File.Exists(tempAudio)) File.Delete(tempAudio);
@@ -232,6 +233,8 @@ namespace JaldeVik.ViewModels
                 {
                     // High Quality Video Track Logic
                     var videoStreams = streamManifest.GetVideoOnlyStreams();
+                    // WebM takes only WebM streams, which a .webm file holds as they are; MP4 takes any.
+                    Func<IStreamInfo, bool> fits = s => SelectedFormat != "WebM" || s.Container == Container.WebM;
 
                     // Only these labels take the separate-track path; "4K" is not in Qualities, so
                     // it arrives only if set from elsewhere.
@@ -245,10 +248,9 @@ namespace JaldeVik.ViewModels
                         }
 
                         StatusMessage = "Downloading Ultra HD video track...";
-                        // Highest quality wins regardless of container, while the output is always
-                        // named .mp4.
-                        var videoStream = videoStreams.OrderByDescending(s => s.VideoQuality).First();
-                        var audioStream = streamManifest.GetAudioOnlyStreams().GetWithHighestBitrate();
+                        // Highest quality wins among the streams that fit the format.
+                        var videoStream = videoStreams.Where(s => fits(s)).OrderByDescending(s => s.VideoQuality).First();
+                        var audioStream = streamManifest.GetAudioOnlyStreams().Where(s => fits(s)).GetWithHighestBitrate();
                         
                         // Fixed temporary names in the target folder mean two overlapping
                         // downloads would overwrite each other's files.
@@ -263,8 +265,8 @@ namespace JaldeVik.ViewModels
                         await _youtube.Videos.Streams.DownloadAsync(audioStream, tempAudio, new Progress<double>(d => DownloadProgress = 50 + (int)(d * 50)));
                         
                         StatusMessage = "Muxing Ultra 4K streams (Merging)...";
-                        string safeTitle = string.Join("_", VideoTitle.Split(Path.GetInvalidFileNameChars()));
-                        string finalMd = Path.Combine(downloadsFolder, safeTitle + ".mp4");
+                        string safeTitle = string.Join("_", video.Title.Split(Path.GetInvalidFileNameChars()));
+                        string finalMd = Path.Combine(downloadsFolder, safeTitle + "." + SelectedFormat.ToLower());
 
                         ProcessStartInfo psi = new ProcessStartInfo
                         {
@@ -277,6 +279,7 @@ namespace JaldeVik.ViewModels
                         using (var proc = Process.Start(psi))
                         {
                             await proc.WaitForExitAsync();
+                            if (proc.ExitCode != 0) throw new Exception($"The converter failed with exit code {proc.ExitCode}.");
                             if (File.Exists(tempVideo)) File.Delete(tempVideo);
                             if (File.Exists(tempAudio)) File.Delete(tempAudio);
                             SavePath = finalMd;
@@ -287,14 +290,14 @@ namespace JaldeVik.ViewModels
                         StatusMessage = $"Downloading {SelectedQuality} (Standard Quality)...";
                         // Label matching is substring based, so "720p" also matches labels like
                         // "720p60"; the highest such stream wins.
-                        var muxedStream = streamManifest.GetMuxedStreams().Where(s => s.VideoQuality.Label.Contains(SelectedQuality))
+                        var muxedStream = streamManifest.GetMuxedStreams().Where(s => s.VideoQuality.Label.Contains(SelectedQuality) && fits(s))
                                                                         .OrderByDescending(s => s.VideoQuality).FirstOrDefault();
-                        // With no label match, this falls back to the best muxed stream, which may
-                        // differ from the chosen quality.
+                        // With no match, this falls back to the best muxed stream, which may differ
+                        // from the chosen quality and format; the file is named by its container.
                         var streamInfo = (IVideoStreamInfo?)muxedStream ?? streamManifest.GetMuxedStreams().GetWithHighestVideoQuality();
                         
-                        string safeTitle = string.Join("_", VideoTitle.Split(Path.GetInvalidFileNameChars()));
-                        string finalFile = Path.Combine(downloadsFolder, safeTitle + ".mp4");
+                        string safeTitle = string.Join("_", video.Title.Split(Path.GetInvalidFileNameChars()));
+                        string finalFile = Path.Combine(downloadsFolder, safeTitle + "." + streamInfo.Container.Name);
 
                         await _youtube.Videos.Streams.DownloadAsync(streamInfo, finalFile, new Progress<double>(d => 
                             DownloadProgress = (int)(d * 100)));
