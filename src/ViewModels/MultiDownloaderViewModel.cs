@@ -9,8 +9,8 @@ using MessageBox = System.Windows.MessageBox;
 namespace JaldeVik.ViewModels
 {
     /// <summary>
-    /// Batch downloader: runs each pending item as a separate task on the thread pool, and marshals
-    /// UI-visible state back through the Dispatcher.
+    /// Batch downloader: starts each pending item as a separate task on the UI thread, whose awaits
+    /// return there, and sets UI-visible state through the Dispatcher.
     /// </summary>
     public class MultiDownloaderViewModel : ViewModelBase
     {
@@ -122,8 +122,8 @@ namespace JaldeVik.ViewModels
             // retried.
             foreach (var item in Downloads.Where(d => !d.IsCompleted && !d.IsDownloading))
             {
-                // Start download in a separate task
-                Task.Run(() => DownloadItemAsync(item));
+                // Start download in a separate task; its flags are set before Start returns
+                _ = DownloadItemAsync(item);
             }
         }
 
@@ -134,10 +134,9 @@ namespace JaldeVik.ViewModels
 
             foreach (var item in Downloads.Where(d => d.IsDownloading))
             {
-                // Only flags are cleared; the running tasks and their tokens are left as they are,
-                // so transfers keep going and will later overwrite Status with Completed or
-                // Failed.
-                item.IsDownloading = false;
+                // The transfer stops; its task then deletes the partial file and clears
+                // IsDownloading, so Start begins it again.
+                item.Cts?.Cancel();
                 item.Status = "Paused";
             }
         }
@@ -181,13 +180,14 @@ namespace JaldeVik.ViewModels
         }
 
         /// <summary>
-        /// Runs on a thread pool thread up to the first await. Item fields set before the
-        /// Dispatcher calls are therefore changed off the UI thread.
+        /// Called on the UI thread, so item fields are set there. A cancelled or failed transfer
+        /// deletes its file.
         /// </summary>
         private async Task DownloadItemAsync(DownloadItem item)
         {
             if (string.IsNullOrEmpty(item.Url)) return;
 
+            string? fullPath = null;
             try
             {
                 item.Status = "Starting";
@@ -196,9 +196,13 @@ namespace JaldeVik.ViewModels
                 // cancels only the latest attempt.
                 item.Cts = new CancellationTokenSource();
 
-                var fileName = Path.GetFileName(item.Url);
-                // Ensure unique filename if file exists
-                var fullPath = Helpers.DownloadFolders.UniquePath(item.DownloadFolder, fileName);
+                // The address's path without its query; "download" when it ends in a slash.
+                var fileName = Path.GetFileName(new Uri(item.Url).LocalPath);
+                if (fileName.Length == 0) fileName = "download";
+                // Ensure unique filename if file exists; the file is created at once, so another
+                // item of the same name takes the next one.
+                fullPath = Helpers.DownloadFolders.UniquePath(item.DownloadFolder, fileName);
+                File.Create(fullPath).Dispose();
 
                 // ResponseHeadersRead returns as soon as the headers arrive, so the body is
                 // streamed in 8 KB chunks instead of being buffered in memory.
@@ -252,9 +256,11 @@ namespace JaldeVik.ViewModels
             }
             catch (OperationCanceledException)
             {
+                if (File.Exists(fullPath)) File.Delete(fullPath);
                 Application.Current.Dispatcher.Invoke(() => 
                 {
-                    item.Status = "Cancelled";
+                    // A paused item keeps its status.
+                    if (item.Status != "Paused") item.Status = "Cancelled";
                     item.IsDownloading = false;
                     UpdateStatistics();
                     CheckAllCompleted();
@@ -262,6 +268,7 @@ namespace JaldeVik.ViewModels
             }
             catch (Exception ex)
             {
+                if (File.Exists(fullPath)) File.Delete(fullPath);
                 Application.Current.Dispatcher.Invoke(() => 
                 {
                     item.Status = "Failed: " + ex.Message;
