@@ -93,20 +93,21 @@ namespace JaldeVik
 
         /// <summary>
         /// Every process named yt-dlp is killed, not only ones started here. Errors such as an
-        /// already exited process are swallowed so shutdown always runs.
+        /// already exited process are swallowed, each on its own, so the rest are killed and
+        /// shutdown always runs.
         /// </summary>
         private void CloseButton_Click(object sender, RoutedEventArgs e)
         {
             // Kill any running yt-dlp processes
-            try
+            foreach (var proc in System.Diagnostics.Process.GetProcessesByName("yt-dlp"))
             {
-                foreach (var proc in System.Diagnostics.Process.GetProcessesByName("yt-dlp"))
+                try
                 {
                     proc.Kill();
                 }
-            }
-            catch
-            {
+                catch
+                {
+                }
             }
             Application.Current.Shutdown();
         }

@@ -25,6 +25,8 @@ namespace JaldeVik.Views
 
             // Hand the player to the view model whenever the DataContext changes
             this.DataContextChanged += OnDataContextChanged;
+            // The sidebar makes a new view each time, so the old one's timer stops for good here.
+            this.Unloaded += (s, e) => _seekTimer?.Stop();
         }
 
         /// <summary>
