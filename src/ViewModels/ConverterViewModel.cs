@@ -362,7 +362,7 @@ namespace JaldeVik.ViewModels
 
                 if (isSourceVideo && isTargetAudio)
                 {
-                    await ConvertToCompressedAudioAsync(targetExt);
+                    await ConvertToAudioAsync(targetExt);
                     return;
                 }
 
@@ -388,7 +388,7 @@ namespace JaldeVik.ViewModels
 
                 if (isSourceAudio && isTargetAudio)
                 {
-                    await ConvertToCompressedAudioAsync(targetExt);
+                    await ConvertToAudioAsync(targetExt);
                     return;
                 }
 
@@ -411,7 +411,7 @@ namespace JaldeVik.ViewModels
         /// OutputFilePath; OGG is encoded by the ffmpeg engine. Progress jumps straight to 100 with
         /// no intermediate values.
         /// </summary>
-        private async Task ConvertToCompressedAudioAsync(string targetExt)
+        private async Task ConvertToAudioAsync(string targetExt)
         {
             await Task.Run(async () =>
             {

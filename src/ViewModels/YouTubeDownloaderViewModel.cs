@@ -266,12 +266,12 @@ namespace JaldeVik.ViewModels
                         
                         StatusMessage = "Muxing Ultra 4K streams (Merging)...";
                         string safeTitle = string.Join("_", video.Title.Split(Path.GetInvalidFileNameChars()));
-                        string finalMd = Path.Combine(downloadsFolder, safeTitle + "." + SelectedFormat.ToLower());
+                        string finalFile = Path.Combine(downloadsFolder, safeTitle + "." + SelectedFormat.ToLower());
 
                         ProcessStartInfo psi = new ProcessStartInfo
                         {
                             FileName = Helpers.EngineManager.FfmpegPath,
-                            ArgumentList = { "-y", "-i", tempVideo, "-i", tempAudio, "-c", "copy", finalMd },
+                            ArgumentList = { "-y", "-i", tempVideo, "-i", tempAudio, "-c", "copy", finalFile },
                             UseShellExecute = false,
                             CreateNoWindow = true
                         };
@@ -282,7 +282,7 @@ namespace JaldeVik.ViewModels
                             if (proc.ExitCode != 0) throw new Exception($"The converter failed with exit code {proc.ExitCode}.");
                             if (File.Exists(tempVideo)) File.Delete(tempVideo);
                             if (File.Exists(tempAudio)) File.Delete(tempAudio);
-                            SavePath = finalMd;
+                            SavePath = finalFile;
                         }
                     }
                     else
