@@ -99,7 +99,7 @@ namespace JaldeVik
         private void CloseButton_Click(object sender, RoutedEventArgs e)
         {
             // Kill any running yt-dlp processes
-            foreach (var proc in System.Diagnostics.Process.GetProcessesByName("yt-dlp"))
+            foreach (var proc in Process.GetProcessesByName("yt-dlp"))
             {
                 try
                 {

@@ -283,7 +283,7 @@ namespace JaldeVik.ViewModels
 
         private void BrowseFile(object? p)
         {
-            var dialog = new Microsoft.Win32.OpenFileDialog
+            var dialog = new OpenFileDialog
             {
                 Title = "Select Media File",
                 Filter = "Media Files|*.mp4;*.mkv;*.avi;*.webm;*.mov;*.flv;*.mp3;*.wav;*.ogg|All Files|*.*",

@@ -4,7 +4,6 @@ using System.IO;
 using System.Net.Http;
 using System.Windows;
 using Application = System.Windows.Application;
-using MessageBox = System.Windows.MessageBox;
 
 namespace JaldeVik.ViewModels
 {
@@ -209,10 +208,9 @@ namespace JaldeVik.ViewModels
                 using (var response = await _httpClient.GetAsync(item.Url, HttpCompletionOption.ResponseHeadersRead, item.Cts.Token))
                 {
                     response.EnsureSuccessStatusCode();
-                    var contentLength = response.Content.Headers.ContentLength;
                     // -1 means the server sent no Content-Length; in that case no progress is
                     // reported at all.
-                    var totalBytes = contentLength ?? -1L;
+                    var totalBytes = response.Content.Headers.ContentLength ?? -1L;
 
                     using (var contentStream = await response.Content.ReadAsStreamAsync(item.Cts.Token))
                     using (var fileStream = new FileStream(fullPath, FileMode.Create, FileAccess.Write, FileShare.None, 8192, true))
@@ -294,8 +292,7 @@ namespace JaldeVik.ViewModels
             FailedDownloads = Downloads.Count(d => d.IsCompleted && d.Status.StartsWith("Failed"));
             
             // Keep IsDownloading as true if any item is still downloading
-            var anyDownloading = Downloads.Any(d => d.IsDownloading);
-            IsDownloading = anyDownloading;
+            IsDownloading = Downloads.Any(d => d.IsDownloading);
             
             if (IsDownloading)
             {

@@ -2,7 +2,7 @@ using System.Windows.Controls;
 
 namespace JaldeVik.Views
 {
-    public partial class HttpHeaderAnalyzerView : System.Windows.Controls.UserControl
+    public partial class HttpHeaderAnalyzerView : UserControl
     {
         public HttpHeaderAnalyzerView()
         {

@@ -2,7 +2,7 @@ using System.Windows.Controls;
 
 namespace JaldeVik.Views
 {
-    public partial class MultiDownloaderView : System.Windows.Controls.UserControl
+    public partial class MultiDownloaderView : UserControl
     {
         public MultiDownloaderView()
         {

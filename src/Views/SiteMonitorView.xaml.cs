@@ -2,7 +2,7 @@ using System.Windows.Controls;
 
 namespace JaldeVik.Views
 {
-    public partial class SiteMonitorView : System.Windows.Controls.UserControl
+    public partial class SiteMonitorView : UserControl
     {
         public SiteMonitorView()
         {

@@ -2,7 +2,7 @@ using System.Windows.Controls;
 
 namespace JaldeVik.Views
 {
-    public partial class WebAnalyzerView : System.Windows.Controls.UserControl
+    public partial class WebAnalyzerView : UserControl
     {
         /// <summary>
         /// Code-behind only loads the XAML layout. No logic lives here.
