@@ -413,7 +413,9 @@ namespace JaldeVik.ViewModels
         /// </summary>
         private async Task ConvertToAudioAsync(string targetExt)
         {
-            await Task.Run(async () =>
+            // NAudio has no Vorbis encoder, and ffmpeg reads the input itself.
+            if (targetExt == "ogg") await ConvertWithEngineAsync("-vn", "-c:a", "libvorbis", "-b:a", "48k");
+            else await Task.Run(() =>
             {
                 using (var reader = new MediaFoundationReader(InputFilePath))
                 {
@@ -433,10 +435,6 @@ namespace JaldeVik.ViewModels
                             {
                                 reader.CopyTo(writer);
                             }
-                            break;
-                        case "ogg":
-                            // NAudio has no Vorbis encoder.
-                            await ConvertWithEngineAsync("-vn", "-c:a", "libvorbis", "-b:a", "48k");
                             break;
                         // Targets without a case arm are copied unchanged.
                         default:
