@@ -170,6 +170,8 @@ namespace JaldeVik.ViewModels
                 var streamManifest = await _youtube.Videos.Streams.GetManifestAsync(VideoUrl);
                 // The file is named after the video at VideoUrl, not after an earlier analysis.
                 var video = await _youtube.Videos.GetAsync(VideoUrl);
+                // Each invalid character of the title becomes an underscore, so "a/b" yields "a_b".
+                string safeTitle = string.Join("_", video.Title.Split(Path.GetInvalidFileNameChars()));
 
                 // Create dedicated folder in User/Downloads
                 var userProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
@@ -204,9 +206,6 @@ namespace JaldeVik.ViewModels
 
                     StatusMessage = "Converting to True 320kbps MP3 (Pro Quality)...";
                     
-                    // Each invalid character of the title becomes an underscore, so "a/b" yields
-                    // "a_b.mp3".
-                    string safeTitle = string.Join("_", video.Title.Split(Path.GetInvalidFileNameChars()));
                     string finalFile = Path.Combine(downloadsFolder, safeTitle + ".mp3");
 
                     ProcessStartInfo psi = new ProcessStartInfo
@@ -265,7 +264,6 @@ namespace JaldeVik.ViewModels
                         await _youtube.Videos.Streams.DownloadAsync(audioStream, tempAudio, new Progress<double>(d => DownloadProgress = 50 + (int)(d * 50)));
                         
                         StatusMessage = "Muxing Ultra 4K streams (Merging)...";
-                        string safeTitle = string.Join("_", video.Title.Split(Path.GetInvalidFileNameChars()));
                         string finalFile = Path.Combine(downloadsFolder, safeTitle + "." + SelectedFormat.ToLower());
 
                         ProcessStartInfo psi = new ProcessStartInfo
@@ -296,7 +294,6 @@ namespace JaldeVik.ViewModels
                         // from the chosen quality and format; the file is named by its container.
                         var streamInfo = (IVideoStreamInfo?)muxedStream ?? streamManifest.GetMuxedStreams().GetWithHighestVideoQuality();
                         
-                        string safeTitle = string.Join("_", video.Title.Split(Path.GetInvalidFileNameChars()));
                         string finalFile = Path.Combine(downloadsFolder, safeTitle + "." + streamInfo.Container.Name);
 
                         await _youtube.Videos.Streams.DownloadAsync(streamInfo, finalFile, new Progress<double>(d => 
